@@ -1,7 +1,7 @@
 // Sets up Windows Forms visual styles, text rendering and per-monitor DPI scaling, then creates
 // the main form and calls Run.
 ApplicationConfiguration.Initialize();
-new NorlaDor.Windows.MainForm().Run();
+System.Windows.Forms.Application.Run(new NorlaDor.Windows.MainWindow(null, null, null));
 
 internal static class ApplicationConfiguration {
     public static void Initialize() {
