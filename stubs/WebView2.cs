@@ -28,7 +28,8 @@ namespace Microsoft.Web.WebView2.WinForms
             PerformLayout();
         }
 
-        public CoreWebView2? CoreWebView2 { get; private set; }
+        // Null until EnsureCoreWebView2Async has run, as in the real control, whose API has no nullable annotations.
+        public CoreWebView2 CoreWebView2 { get; private set; } = null!;
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {

@@ -22,7 +22,7 @@ public class MainWindowTests
         folder = Path.Combine(data, "NorlaDor");
         var window = new MainWindow(null, null, null);
         window.Show();
-        core = ((WebView2)window.Controls[0]).CoreWebView2!;
+        core = ((WebView2)window.Controls[0]).CoreWebView2;
         return window;
     }
 
@@ -86,7 +86,7 @@ public class MainWindowTests
             shown = Shown(auth);
             core.PostWebMessage("{\"theme\":\"dark\",\"language\":\"en\",\"accent\":\"blue\"}");
             title = auth.Text;
-            var authCore = ((WebView2)auth.Controls[0]).CoreWebView2!;
+            var authCore = ((WebView2)auth.Controls[0]).CoreWebView2;
             scheme = authCore.Profile.PreferredColorScheme;
             authCore.Navigate(Origin + "/");
         };

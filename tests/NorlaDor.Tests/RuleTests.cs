@@ -105,7 +105,7 @@ public class RuleTests
         using var window = new AuthWindow(new NativePreferences("light", "ru", "blue"));
         window.Show();
         await window.InitializeAsync(await CoreWebView2Environment.CreateAsync(null, null), "https://oauth.telegram.org/auth?bot_id=1");
-        var core = ((WebView2)window.Controls[0]).CoreWebView2!;
+        var core = ((WebView2)window.Controls[0]).CoreWebView2;
         Assert.StartsWith("https://oauth.telegram.org/auth?bot_id=1\n", MainWindowTests.Shown(window));
         Assert.Equal(CoreWebView2PreferredColorScheme.Light, core.Profile.PreferredColorScheme);
         core.Navigate("https://elsewhere.example/");

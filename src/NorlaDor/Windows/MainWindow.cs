@@ -59,7 +59,7 @@ sealed class MainWindow : Form
             return;
         }
         await web.EnsureCoreWebView2Async(environment);
-        var core = web.CoreWebView2!;
+        var core = web.CoreWebView2;
         core.AddWebResourceRequestedFilter(HostPolicy.Origin + "/*", CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += (_, args) =>
         {
@@ -116,7 +116,7 @@ sealed class MainWindow : Form
             window.ShowDialog(this);
         }
         finally { authWindow = null; }
-        if (window.Completed) web.CoreWebView2!.Navigate(HostPolicy.Origin + "/");
+        if (window.Completed) web.CoreWebView2.Navigate(HostPolicy.Origin + "/");
     }
 
     private void Finish(bool ok)
