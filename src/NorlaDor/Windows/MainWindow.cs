@@ -121,8 +121,7 @@ sealed class MainWindow : Form
 
     private void Finish(bool ok)
     {
-        // The result file is named as in Program's catch.
-        File.WriteAllText(Path.Combine(temporaryDirectory!, effectsMode is not null ? $"effects-{effectsMode}.json" : designMode is null ? "smoke-result.json" : $"design-{designMode}.json"), JsonSerializer.Serialize(new { ok }));
+        File.WriteAllText(Program.ResultFile(temporaryDirectory!, designMode, effectsMode), JsonSerializer.Serialize(new { ok }));
         if (!ok) Environment.ExitCode = 1;
         BeginInvoke(new Action(Close));
     }

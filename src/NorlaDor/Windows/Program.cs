@@ -36,12 +36,15 @@ internal static class Program
         }
         catch (Exception ex)
         {
-            // The result file is named by mode, for example effects-create.json,
-            // design-resume.json, or smoke-result.json for the plain self-test.
             if (temporaryDirectory is not null)
-                File.WriteAllText(Path.Combine(temporaryDirectory, effectsMode is not null ? $"effects-{effectsMode}.json" : designMode is null ? "smoke-result.json" : $"design-{designMode}.json"), JsonSerializer.Serialize(new { ok = false, error = ex.Message }));
+                File.WriteAllText(ResultFile(temporaryDirectory, designMode, effectsMode), JsonSerializer.Serialize(new { ok = false, error = ex.Message }));
             else System.Windows.Forms.MessageBox.Show("Не удалось открыть NorlaDor.\n\n" + ex.Message, "NorlaDor", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             Environment.ExitCode = 1;
         }
     }
+
+    // The result file is named by mode, for example effects-create.json,
+    // design-resume.json, or smoke-result.json for the plain self-test.
+    internal static string ResultFile(string temporaryDirectory, string? designMode, string? effectsMode)
+        => Path.Combine(temporaryDirectory, effectsMode is not null ? $"effects-{effectsMode}.json" : designMode is null ? "smoke-result.json" : $"design-{designMode}.json");
 }
