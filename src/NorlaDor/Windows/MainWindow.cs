@@ -40,9 +40,7 @@ sealed class MainWindow : Form
         try
         {
             // The profile lives beside the preferences, so a resume self-test reopens what create left.
-            environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(
-                temporaryDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorlaDor"),
-                "WebView2"));
+            environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(NativePreferences.Folder(temporaryDirectory), "WebView2"));
         }
         catch (WebView2RuntimeNotFoundException)
         {

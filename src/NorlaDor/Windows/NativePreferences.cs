@@ -34,9 +34,10 @@ internal sealed record NativePreferences(string Theme, string Language, string A
         return new(theme, language, "blue");
     }
 
-    private static string FilePath(string? directory) =>
-        Path.Combine(directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorlaDor"),
-            "interface-preferences.json");
+    internal static string Folder(string? directory) =>
+        directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorlaDor");
+
+    private static string FilePath(string? directory) => Path.Combine(Folder(directory), "interface-preferences.json");
 
     internal static NativePreferences Load(string? directory)
     {
