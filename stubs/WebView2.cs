@@ -68,7 +68,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         public Stream? Content => content;
         public int StatusCode => statusCode;
-        public string ReasonPhrase => reasonPhrase;
         public string Headers => headers;
     }
 
