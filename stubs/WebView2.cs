@@ -61,10 +61,10 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream? content, int statusCode, string reasonPhrase, string headers)
-            => new(content, statusCode, reasonPhrase, headers);
+            => new(content, statusCode, headers);
     }
 
-    public class CoreWebView2WebResourceResponse(Stream? content, int statusCode, string reasonPhrase, string headers)
+    public class CoreWebView2WebResourceResponse(Stream? content, int statusCode, string headers)
     {
         public Stream? Content => content;
         public int StatusCode => statusCode;
