@@ -1,4 +1,4 @@
-// The main window's jobs, driven on the WebView2 stand-in as a page would drive them.
+// What the main window does, driven on the WebView2 stand-in as a page would drive it.
 using System.Globalization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;

@@ -1,4 +1,4 @@
-// The jobs that start NorlaDor.exe as its users do, under Mono on the display that the test run has.
+// NorlaDor.exe started as its users start it, under Mono on the display that the test run has.
 using System.Diagnostics;
 using Xunit;
 

@@ -1,4 +1,4 @@
-// The rules that the jobs rest on: HostPolicy, NativePreferences and AuthWindow.
+// The rules that the windows rest on: HostPolicy, NativePreferences and AuthWindow.
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
